@@ -1016,6 +1016,7 @@ namespace ZooClient
           switch (uiModel.Result)
           {
             case LicenseUiModelResult.EvaluateTrial:
+            case LicenseUiModelResult.Standalone:
               uiModel.License.NodeType = LicenseNodeType.Standalone;
               RunLicenseValidationProcess(uiModel);
               break;
@@ -1027,7 +1028,6 @@ namespace ZooClient
               uiModel.License.NodeType = LicenseNodeType.CloudZoo;
               break;
             case LicenseUiModelResult.Zoo:
-            case LicenseUiModelResult.Standalone:
               uiModel.License.NodeType = LicenseNodeType.Network;
               break;
 
@@ -1801,7 +1801,7 @@ namespace ZooClient
       if (!ZooLicense.FileExists(path1))
       {
         // Look for the lease license
-        path1 = ZooClientSettings.LicensePath(license.Header);
+        path1 = ZooClientSettings.LicensePath(license.Header, true);
         if (!ZooLicense.FileExists(path1))
         {
           Dialogs.MessageBoxWarning(Localization.LocalizeString("Unable to convert license. License file not found.", 52));
