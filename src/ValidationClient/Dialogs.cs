@@ -125,7 +125,7 @@ namespace ValidationClient.UI
           if (name.Length == 0)
             return Refuse(layout, Localization.LocalizeString("Please enter the name of a Zoo server.", 315));
           if (!ZooClient.ClientManager.CanPingZooServer(name))
-            return Refuse(layout, string.Format(Localization.LocalizeString("The Zoo server \"{0}\" does not answer.", 316), name));
+            return Refuse(layout, string.Format(Localization.LocalizeString("The Zoo server \"{0}\" is not running or cannot be reached.", 316), name));
           ZooClient.ZooClientSettings.SetChannelHostName(name);
           model.ZooServerName = name;
         }
