@@ -22,14 +22,9 @@ namespace Rhino.PlugIns
   public enum LicenseCapabilities
   {
     NoCapabilities = 0,
-    CanBePurchased = 1,
-    CanBeSpecified = 2,
-    CanBeEvaluated = 4,
-    EvaluationIsExpired = 8,
     SupportsRhinoAccounts = 16,
     SupportsStandalone = 32,
-    SupportsZooPerUser = 64,
-    SupportsZooPerCore = 128
+    SupportsZooPerUser = 64
   }
 
   public class LicenseData

@@ -12,7 +12,7 @@ using ZooCommon;
 
 namespace ZooServer
 {
-  public class ZooServerStandIn
+  public class ZooServerStandIn : IDisposable
   {
     TcpListener m_listener;
 
@@ -29,7 +29,7 @@ namespace ZooServer
       Task.Run(AcceptClients);
     }
 
-    public void Stop()
+    public void Dispose()
     {
       m_listener.Stop();
     }
@@ -108,7 +108,7 @@ namespace ZooServer
     // Every licence request is answered with no licence data; any other text is echoed.
     string Answer(string request)
     {
-      var update = IsJson(request) ? ZooDataUpdate.CreateObject(request) : null;
+      var update = ZooDataUpdate.CreateObject(request);
       RequestServed?.Invoke(update == null ? "Echo" : update.Operation.ToString());
       if (update == null)
         return request;

@@ -54,17 +54,10 @@ namespace ZooClient.Tests
     {
       NewLicenseFolder();
       var served = new ConcurrentQueue<string>();
-      var server = StartZooServer(served);
-      try
-      {
-        Assert.Equal("hello", LicenseClient.Echo("hello"));
-        ZooClientSettings.SetChannelHostName(null);
-        Assert.Null(LicenseClient.Echo("hello"));
-      }
-      finally
-      {
-        server.Stop();
-      }
+      using var server = StartZooServer(served);
+      Assert.Equal("hello", LicenseClient.Echo("hello"));
+      ZooClientSettings.SetChannelHostName(null);
+      Assert.Null(LicenseClient.Echo("hello"));
     }
 
     [Fact]
@@ -74,19 +67,12 @@ namespace ZooClient.Tests
       var lent = WriteLicense(LicenseNodeType.Network, LicenseStateType.Network);
       var manager = NewManager();
       var served = new ConcurrentQueue<string>();
-      var server = StartZooServer(served);
-      try
-      {
-        Assert.False(LicenseClient.IsCheckOutEnabled());
-        Assert.False(manager.CheckOutLicense(lent.Header.ProductId));
-        Assert.Equal(new[] { "AllowCheckOut", "CheckOut" }, served.ToArray());
-        Assert.Equal(2, manager.GetLicenseType(lent.Header.ProductId));
-        Assert.False(File.Exists(ZooClientSettings.LicenseCheckoutPath(lent.Header)));
-      }
-      finally
-      {
-        server.Stop();
-      }
+      using var server = StartZooServer(served);
+      Assert.False(LicenseClient.IsCheckOutEnabled());
+      Assert.False(manager.CheckOutLicense(lent.Header.ProductId));
+      Assert.Equal(new[] { "AllowCheckOut", "CheckOut" }, served.ToArray());
+      Assert.Equal(2, manager.GetLicenseType(lent.Header.ProductId));
+      Assert.False(File.Exists(ZooClientSettings.LicenseCheckoutPath(lent.Header)));
     }
 
     [Fact]
@@ -97,18 +83,11 @@ namespace ZooClient.Tests
       var standalone = WriteLicense(LicenseNodeType.Standalone, LicenseStateType.None);
       var manager = NewManager();
       var served = new ConcurrentQueue<string>();
-      var server = StartZooServer(served);
-      try
-      {
-        Assert.False(manager.ReturnLicense("host", standalone.Header.ProductId));
-        Assert.True(manager.ReturnLicense("host", lent.Header.ProductId));
-        Assert.Equal(new[] { "ReturnLicense" }, served.ToArray());
-        Assert.Equal(-1, manager.GetLicenseType(lent.Header.ProductId));
-      }
-      finally
-      {
-        server.Stop();
-      }
+      using var server = StartZooServer(served);
+      Assert.False(manager.ReturnLicense("host", standalone.Header.ProductId));
+      Assert.True(manager.ReturnLicense("host", lent.Header.ProductId));
+      Assert.Equal(new[] { "ReturnLicense" }, served.ToArray());
+      Assert.Equal(-1, manager.GetLicenseType(lent.Header.ProductId));
     }
 
     [Fact]
@@ -118,17 +97,10 @@ namespace ZooClient.Tests
       var lent = WriteLicense(LicenseNodeType.Network, LicenseStateType.Network);
       var manager = NewManager();
       var served = new ConcurrentQueue<string>();
-      var server = StartZooServer(served);
-      try
-      {
-        RhinoApp.RaiseClosing();
-        Assert.Contains("ReturnLicense", served);
-        Assert.Null(manager.GetLicenseStatus());
-      }
-      finally
-      {
-        server.Stop();
-      }
+      using var server = StartZooServer(served);
+      RhinoApp.RaiseClosing();
+      Assert.Contains("ReturnLicense", served);
+      Assert.Null(manager.GetLicenseStatus());
     }
 
     [Fact]
@@ -144,7 +116,7 @@ namespace ZooClient.Tests
       var server = new ZooServer.ZooServerStandIn();
       server.Start(0);
       ChannelSettings.HostPort = server.Port;
-      server.Stop();
+      server.Dispose();
 
       var e = Assert.Throws<ClientChannelException>(() => new ClientChannel().Create("localhost"));
       Assert.Contains("localhost", e.Message);
