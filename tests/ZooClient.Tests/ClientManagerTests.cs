@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.Runtime;
@@ -122,15 +123,74 @@ namespace ZooClient.Tests
       Assert.Contains("localhost", e.Message);
     }
 
+    [Fact]
+    public void CheckedOutLicenceIsUsedWithoutTheZooServer()
+    {
+      NewLicenseFolder();
+      var license = WriteLicense(LicenseNodeType.Network, LicenseStateType.NetworkCheckedOut);
+      license.Status.DateToExpireCheckOut = DateTime.UtcNow.AddDays(30);
+      Assert.True(license.Write());
+      var manager = NewManager();
+      var served = new ConcurrentQueue<string>();
+      using var server = StartZooServer(served);
+
+      var model = Model(license, 0, ValidateResult.Success);
+      Assert.True(manager.RetrieveLicense(model));
+      Assert.True(model.License.IsNetworkCheckedOut());
+      Assert.True(File.Exists(ZooClientSettings.LicenseCheckoutPath(license.Header)));
+      Assert.Empty(served);
+    }
+
+    [Fact]
+    public void StoredValidationCodeValidatesTheLicenceOnline()
+    {
+      NewLicenseFolder();
+      var license = WriteLicense(LicenseNodeType.Standalone, LicenseStateType.None);
+      license.Data.ValidationCode = "CODE-1";
+      Assert.True(license.Write());
+      var manager = NewManager();
+      var codes = new ConcurrentQueue<string>();
+
+      var model = Model(license, 0, (string key, string code, DateTime date, bool expired, out LicenseData data) =>
+      {
+        codes.Enqueue(code);
+        data = new LicenseData { ProductLicense = key, RequiresOnlineValidation = true };
+        return code == null || code == "CODE-1" ? ValidateResult.Success : ValidateResult.ErrorHideMessage;
+      });
+      Assert.True(manager.GetLicense(model));
+      Assert.Contains("CODE-1", codes);
+    }
+
+    [Fact]
+    public void TimerRenewsOnlyLentLicences()
+    {
+      NewLicenseFolder();
+      WriteLicense(LicenseNodeType.Standalone, LicenseStateType.None);
+      var served = new ConcurrentQueue<string>();
+      using var server = StartZooServer(served);
+      var onTimerElapsed = typeof(ClientManager).GetMethod("OnTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+
+      onTimerElapsed.Invoke(NewManager(), new object[] { null, null });
+      Assert.Empty(served);
+      WriteLicense(LicenseNodeType.Network, LicenseStateType.Network);
+      onTimerElapsed.Invoke(NewManager(), new object[] { null, null });
+      Assert.Equal(new[] { "UpdateLicense" }, served.ToArray());
+    }
+
     static LicenseUiModel Model(ZooLicense license, int buildType, ValidateResult result)
+    {
+      return Model(license, buildType, (string key, string code, DateTime date, bool expired, out LicenseData data) =>
+      {
+        data = new LicenseData { ProductLicense = key, SerialNumber = "S-" + key };
+        return key == "KEY-1" ? result : ValidateResult.ErrorHideMessage;
+      });
+    }
+
+    static LicenseUiModel Model(ZooLicense license, int buildType, VerifyLicenseKeyDelegate verifyLicenseKey)
     {
       var model = new LicenseUiModel();
       model.ZooClientParameters = new ZooClientParameters(license.Header.PluginId, license.Header.ProductId, "Product", buildType, "host", null, LicenseCapabilities.SupportsStandalone,
-        (string key, string code, DateTime date, bool expired, out LicenseData data) =>
-        {
-          data = new LicenseData { ProductLicense = key, SerialNumber = "S-" + key };
-          return key == "KEY-1" ? result : ValidateResult.ErrorHideMessage;
-        }, (LicenseLeaseChangedEventArgs args, out System.Drawing.Icon icon) => icon = null);
+        verifyLicenseKey, (LicenseLeaseChangedEventArgs args, out System.Drawing.Icon icon) => icon = null);
       return model;
     }
 
