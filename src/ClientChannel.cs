@@ -41,11 +41,11 @@ namespace ZooClient
       }
       catch (SocketException e)
       {
-        ExceptionDispatchInfo.Capture(new ClientChannelException(e.ErrorCode == (int)SocketError.HostNotFound
+        ExceptionDispatchInfo.Capture(new ClientChannelException(e.SocketErrorCode == SocketError.HostNotFound
           ? string.Format(Rhino.UI.Localization.LocalizeString("Unable to find Zoo server '{0}'.", 132), hostName)
-          : e.ErrorCode == (int)SocketError.TimedOut
+          : e.SocketErrorCode == SocketError.TimedOut
           ? string.Format(Rhino.UI.Localization.LocalizeString("Unable to find Zoo server '{0}'.", 132), hostName)
-          : e.ErrorCode == (int)SocketError.ConnectionRefused
+          : e.SocketErrorCode == SocketError.ConnectionRefused
           ? string.Format(Rhino.UI.Localization.LocalizeString("Zoo server '{0}' is not running.", 133), hostName)
           : e.Message + " (" + hostName + ")")).Throw();
       }

@@ -1009,6 +1009,7 @@ namespace ZooClient
           uiModel.License.Header.ProductId = zooClientParameters.LicenseGuid;
           uiModel.License.Header.ProductTitle = zooClientParameters.ProductTitle;
           uiModel.License.Header.PluginId = zooClientParameters.ProductGuid;
+          uiModel.License.Header.BuildType = (LicenseBuildType)buildType;
           uiModel.License.Header.LicenseId = Guid.NewGuid();
           uiModel.License.Data.DateAdded = DateTime.UtcNow;
           uiModel.License.Data.RegisteredEmail = uiModel.Registration.EmailAddress;

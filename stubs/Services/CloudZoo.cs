@@ -166,7 +166,8 @@ namespace McNeel.CloudZoo
     public Task LogoutAsync(CancellationToken cancellationToken, IProgress<ProgressInfo> progress)
     {
       OpenIDConnectToken = null;
-      File.Delete(m_path);
+      if (File.Exists(m_path))
+        File.Delete(m_path);
       return Task.CompletedTask;
     }
 

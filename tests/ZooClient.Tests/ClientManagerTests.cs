@@ -120,7 +120,7 @@ namespace ZooClient.Tests
       server.Dispose();
 
       var e = Assert.Throws<ClientChannelException>(() => new ClientChannel().Create("localhost"));
-      Assert.Contains("localhost", e.Message);
+      Assert.Equal("Zoo server 'localhost' is not running.", e.Message);
     }
 
     [Fact]
@@ -175,6 +175,30 @@ namespace ZooClient.Tests
       WriteLicense(LicenseNodeType.Network, LicenseStateType.Network);
       onTimerElapsed.Invoke(NewManager(), new object[] { null, null });
       Assert.Equal(new[] { "UpdateLicense" }, served.ToArray());
+    }
+
+    [Fact]
+    public void KeyFromTheLicenceFormIsKeptUnderTheProductsBuildType()
+    {
+      NewLicenseFolder();
+      var manager = NewManager();
+      var license = new ZooLicense();
+      license.Header.ProductId = Guid.NewGuid();
+      var keys = new ConcurrentQueue<string>();
+      var model = Model(license, 100, (string key, string code, DateTime date, bool expired, out LicenseData data) =>
+      {
+        keys.Enqueue(key);
+        data = null;
+        return ValidateResult.ErrorHideMessage;
+      });
+      model.License = license;
+      model.License.Data.ProductLicense = "KEY-1";
+      model.Result = LicenseUiModelResult.Standalone;
+      var changeAndSaveLicense = typeof(ClientManager).GetMethod("ChangeAndSaveLicense", BindingFlags.NonPublic | BindingFlags.Instance);
+
+      Assert.False((bool)changeAndSaveLicense.Invoke(manager, new object[] { model, false }));
+      Assert.Contains("KEY-1", keys);
+      Assert.Equal(LicenseBuildType.Release, manager.GetOneLicenseStatus(license.Header.ProductId).BuildType);
     }
 
     static LicenseUiModel Model(ZooLicense license, int buildType, ValidateResult result)
