@@ -310,13 +310,13 @@ namespace ZooClient
     ~ClientChannel() => Dispose(true);
 
     /// <summary>
-    /// Manage4 multiple disposals.
+    /// Manage multiple disposals.
     /// Do not make this method virtual.
     /// A derived class should not be able to override this method.
     /// </summary>
     internal void Dispose() => Dispose(false);
 
-    void Dispose(bool disposing)
+    void Dispose(bool finalizing)
     {
       if (m_reader != null)
       {
@@ -341,7 +341,7 @@ namespace ZooClient
         m_client = null;
       }
 
-      if (disposing == false)
+      if (finalizing == false)
         GC.SuppressFinalize(this);
     }
 
