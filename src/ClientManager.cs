@@ -99,8 +99,8 @@ namespace ZooClient
         m_cloud_zoo_callbacks.TryGetValue(e.LeaseToken.ProductId, out leaseChangeCallback);
         if (leaseChangeCallback != null)
         {
-          var leaseLease = LicenseLeaseFromLeaseToken(e.LeaseToken, e.OpenIDToken);
-          var args = new LicenseLeaseChangedEventArgs(leaseLease);
+          var licenseLease = LicenseLeaseFromLeaseToken(e.LeaseToken, e.OpenIDToken);
+          var args = new LicenseLeaseChangedEventArgs(licenseLease);
           Application.Instance.AsyncInvoke(() =>
           {
             leaseChangeCallback(args, out icon);
@@ -584,10 +584,9 @@ namespace ZooClient
 
     internal bool RetrieveLicense(LicenseUiModel uiModel)
     {
-      var e = uiModel;
-      if (e == null)
+      if (uiModel == null)
         return false;
-      var args = e.ZooClientParameters;
+      var args = uiModel.ZooClientParameters;
       if (args == null || args.LicenseGuid.Equals(Guid.Empty) || string.IsNullOrEmpty(args.ProductTitle))
         return false;
 
@@ -768,10 +767,10 @@ namespace ZooClient
                 }
                 break;
               }
-              catch (ClientChannelException e1)
+              catch (ClientChannelException e)
               {
                 Rhino.UI.Dialogs.KillSplash();
-                string message = e1.Message;
+                string message = e.Message;
                 if (index == RETRIES - 1)
                 {
                   Dialogs.MessageBoxWarning(message);
@@ -847,9 +846,9 @@ namespace ZooClient
         if (uiModel.License.Data.DateToExpire == null || uiModel.License.Data.DateToExpire > uiModel.License.Data.OnlineValidationRequiredBefore)
         {
           // license is invalid and still online vlalidation can be performed
-          var dialog = Dialogs.ShowLicenseValidationForm(uiModel);
+          var validated = Dialogs.ShowLicenseValidationForm(uiModel);
 
-          if (dialog) 
+          if (validated) 
           {
             if (!ZooClientSettings.ElevateAndCreateLicenseFolder())
               return;
@@ -863,8 +862,7 @@ namespace ZooClient
 
     internal bool GetLicense(LicenseUiModel uiModel)
     {
-      var e = uiModel;
-      if (e == null)
+      if (uiModel == null)
         return false;
 
       m_capabilities_cache[uiModel.ZooClientParameters.LicenseGuid] = uiModel.ZooClientParameters.Capabilities;
@@ -941,9 +939,9 @@ namespace ZooClient
 
     bool AskUserForValidationCode(LicenseUiModel uiModel)
     {
-      var dialog = Dialogs.ShowLicenseValidationForm(uiModel);
+      var validated = Dialogs.ShowLicenseValidationForm(uiModel);
 
-      if (dialog)
+      if (validated)
       {
         return true;
       }
@@ -1103,11 +1101,11 @@ namespace ZooClient
     #region cloud zoo login logout
 
     public async Task LoginToCloudZooAsync(CancellationToken cancellationToken, IProgress<Tuple<string, string>> progress) {
-      var czProgress = new Progress<ProgressInfo>(civ => {
+      var czProgress = new Progress<ProgressInfo>(info => {
         Application.Instance.Invoke(() => {
           object url;
-          civ.Metadata.TryGetValue("auth_url", out url);
-          progress.Report(Tuple.Create<string, string>(civ.Description, civ.State == ProgressState.LoggedInNotification && url != null ? url.ToString() : null));
+          info.Metadata.TryGetValue("auth_url", out url);
+          progress.Report(Tuple.Create<string, string>(info.Description, info.State == ProgressState.LoggedInNotification && url != null ? url.ToString() : null));
         });
       });
       await m_cloud_zoo_manager.LoginAsync(cancellationToken, czProgress);
@@ -1127,11 +1125,11 @@ namespace ZooClient
         activity.MessageLabel.Text = Localization.LocalizeString("Copy and paste the URL below into your browser:", 14);
       };
 
-      var progress = new Progress<ProgressInfo>(civ => {
+      var progress = new Progress<ProgressInfo>(info => {
         Application.Instance.Invoke(() => {
-          if (civ.State == ProgressState.LoggedInNotification && civ.Metadata.ContainsKey("auth_url"))
+          if (info.State == ProgressState.LoggedInNotification && info.Metadata.ContainsKey("auth_url"))
           {
-            activity.URLLabel.Text = civ.Metadata["auth_url"].ToString();
+            activity.URLLabel.Text = info.Metadata["auth_url"].ToString();
             activity.BrowserDidntOpenButton.Visible = true;
           }
           else
@@ -1144,7 +1142,7 @@ namespace ZooClient
 
           activity.URLLabel.Visible = false;
           activity.CopyButton.Visible = false;
-          activity.MessageLabel.Text = civ.Description;
+          activity.MessageLabel.Text = info.Description;
         });
       });
 
@@ -1798,24 +1796,24 @@ namespace ZooClient
       }
 
       // No plug-in; find stand alone license
-      var path1 = ZooClientSettings.LicensePath(license.Header);
-      if (!ZooLicense.FileExists(path1))
+      var path = ZooClientSettings.LicensePath(license.Header);
+      if (!ZooLicense.FileExists(path))
       {
         // Look for the lease license
-        path1 = ZooClientSettings.LicensePath(license.Header, true);
-        if (!ZooLicense.FileExists(path1))
+        path = ZooClientSettings.LicensePath(license.Header, true);
+        if (!ZooLicense.FileExists(path))
         {
           Dialogs.MessageBoxWarning(Localization.LocalizeString("Unable to convert license. License file not found.", 52));
           return false;
         }
       }
 
-      var message2 = Localization.LocalizeString("Your license will be deleted.\n\nNext time you start Rhino, you will be asked for a new license. You may need to validate your license again.\n\nDo you want to delete your current license?", 199);
-      var result = MessageBox.Show((Eto.Forms.Control)null, message2, MessageBoxButtons.YesNo, MessageBoxType.Question, MessageBoxDefaultButton.Default);
+      var question = Localization.LocalizeString("Your license will be deleted.\n\nNext time you start Rhino, you will be asked for a new license. You may need to validate your license again.\n\nDo you want to delete your current license?", 199);
+      var result = MessageBox.Show((Eto.Forms.Control)null, question, MessageBoxButtons.YesNo, MessageBoxType.Question, MessageBoxDefaultButton.Default);
       if (result != DialogResult.Yes) return false;
 
-      var convert = ZooLicense.Delete(path1);
-      if (convert)
+      var deleted = ZooLicense.Delete(path);
+      if (deleted)
       {
         Dialogs.MessageBoxInformation(null, Localization.LocalizeString("This change will not take effect until you restart Rhino", 200));
         return true;
