@@ -962,8 +962,8 @@ namespace ZooClient
 
       // Save the licensing before the user decided to change it.
       var licenseBefore = new ZooLicense(m_license_table.FindLicense(zooClientParameters.LicenseGuid, buildType));
-      var validationCodeBefore = null as string;
-      var productLicenseBefore = null as string;
+      string validationCodeBefore = null;
+      string productLicenseBefore = null;
       if (licenseBefore != null && licenseBefore.IsStandalone())
       {
         productLicenseBefore = licenseBefore.Data.ProductLicense;
@@ -1105,7 +1105,7 @@ namespace ZooClient
         Application.Instance.Invoke(() => {
           object url;
           info.Metadata.TryGetValue("auth_url", out url);
-          progress.Report(Tuple.Create<string, string>(info.Description, info.State == ProgressState.LoggedInNotification && url != null ? url.ToString() : null));
+          progress.Report(Tuple.Create(info.Description, info.State == ProgressState.LoggedInNotification && url != null ? url.ToString() : null));
         });
       });
       await m_cloud_zoo_manager.LoginAsync(cancellationToken, czProgress);
@@ -1233,7 +1233,7 @@ namespace ZooClient
         loginPrompt = Dialogs.ShowLoginDialogBoxTask;
 
       Func<CancellationToken, IProgress<ProgressInfo>, Task> taskGenerator = async (cancelToken, progress) => {
-        await m_cloud_zoo_manager.GetLeaseAsync(cancelToken, progress, loginPrompt, (ct, getUpdatedToken) => Task.FromResult<string>(groupId), productId, true).ConfigureAwait(false);
+        await m_cloud_zoo_manager.GetLeaseAsync(cancelToken, progress, loginPrompt, (ct, getUpdatedToken) => Task.FromResult(groupId), productId, true).ConfigureAwait(false);
       };
       return _PerformCloudZooTask(taskGenerator, TimeSpan.FromMinutes(10), true, showError, productId);
     }
@@ -1246,7 +1246,7 @@ namespace ZooClient
         // show client modal!
         return Application.Instance.Invoke(() => {
           var dropdown = new DropdownModal(Localization.LocalizeString("Get a license from:", 15), true);
-          dropdown.Title = string.Format(Localization.LocalizeString("Licensing - {0}", 20), productTitle); ;
+          dropdown.Title = string.Format(Localization.LocalizeString("Licensing - {0}", 20), productTitle);
 
           var values = new List<string>() { openIdToken.Sub };
           var displays = new List<string>() { string.Format(Localization.LocalizeString("{0} (me)", 11), openIdToken.Name) };
@@ -2009,7 +2009,6 @@ namespace ZooClient
               client.UpdateLicense(user, licenseData.Header);
           }
           client.Dispose();
-          client = null;
         }
         catch { }
       }
@@ -2036,7 +2035,6 @@ namespace ZooClient
                   client.LoanInLicense(user, licenseData.Header);
               }
               client.Dispose();
-              client = null;
             }
             catch { }
           }
